@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using SMath.Controls;
 using SMath.Manager;
 using SMath.Math;
 using SMath.Math.Numeric;
