@@ -61,8 +61,8 @@ namespace SMathOptimization
             RequireInterval(t0, t1, steps, "Time");
             // The inner integrations run 100 times tighter than the shooting tolerance, floored to
             // the minimum RequireTolerance accepts. For example, 1e-6 gives 1e-8, and 1e-12 gives
-            // 1e-13.
-            double odeTolerance = Math.Max(1e-13, tolerance * 0.01);
+            // 1e-14.
+            double odeTolerance = Math.Max(1e-14, tolerance * 0.01);
             var shooting = Algebraic.Solve(guess =>
             {
                 check?.Invoke();
@@ -462,8 +462,8 @@ namespace SMathOptimization
 
         private static void RequireTolerance(double tolerance)
         {
-            if (!Finite(tolerance) || tolerance < 1e-13 || tolerance >= 1)
-                throw new ArgumentException("The solver tolerance must be at least 1e-13 and less than 1.");
+            if (!Finite(tolerance) || tolerance < 1e-14 || tolerance >= 1)
+                throw new ArgumentException("The solver tolerance must be at least 1e-14 and less than 1.");
         }
 
         internal sealed class Trajectory
