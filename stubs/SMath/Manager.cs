@@ -23,18 +23,16 @@ namespace SMath.Manager
 
     public sealed class ArgumentInfo
     {
-        public ArgumentInfo(string description, bool required) { Description = description; }
-        public string Description { get; }
+        public ArgumentInfo(string description, bool required) { }
     }
 
     public sealed class TermInfo
     {
         public TermInfo(string name, TermType type, string description, FunctionSections section, bool visible, ArgumentInfo[] arguments)
         {
-            Text = name; Type = type; Arguments = arguments;
+            Text = name; Arguments = arguments;
         }
         public string Text { get; }
-        public TermType Type { get; }
         public ArgumentInfo[] Arguments { get; }
         public bool IsUndefinedArgumentsSupported { get; set; }
     }
