@@ -52,16 +52,17 @@ namespace SMath.Math.Numeric
 
         public override string ToString()
         {
-            string numerator = Factors(1), denominator = Factors(-1);
+            string numerator = Factors(1, 1), denominator = Factors(-1, -1);
+            if (numerator.Length == 0) return Factors(-1, 1);
             if (denominator.Length == 0) return numerator;
-            if (numerator.Length == 0) return string.Join("*", Enumerable.Range(0, Symbols.Length).Where(i => exponents[i] < 0).Select(i => "'" + Symbols[i] + "^" + exponents[i].ToString(CultureInfo.InvariantCulture)));
             return numerator + "/" + (denominator.Contains("*") ? "(" + denominator + ")" : denominator);
         }
 
-        private string Factors(int sign)
+        /// <summary>The factors whose exponent has the sign, each exponent printed times scale.</summary>
+        private string Factors(int sign, int scale)
         {
             return string.Join("*", Enumerable.Range(0, Symbols.Length).Where(i => System.Math.Sign(exponents[i]) == sign)
-                .Select(i => "'" + Symbols[i] + (exponents[i] * sign == 1 ? "" : "^" + (exponents[i] * sign).ToString(CultureInfo.InvariantCulture))));
+                .Select(i => "'" + Symbols[i] + (exponents[i] * scale == 1 ? "" : "^" + (exponents[i] * scale).ToString(CultureInfo.InvariantCulture))));
         }
     }
 
