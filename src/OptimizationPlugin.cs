@@ -629,7 +629,7 @@ namespace SMathOptimization
                 throw new InvalidTrialException(purpose + " должен быть вещественным.");
             double value = complex == null ? entry.ToDouble() : complex.Re.ToDouble();
             if (double.IsNaN(value) || double.IsInfinity(value))
-                throw new InvalidTrialException(purpose + " должен быть конечным.");
+                throw new InvalidTrialException(purpose + " должен быть конечным.", value);
             return new Quantity(value, entry.HasUnits ? entry.Units : null);
         }
 
@@ -710,7 +710,8 @@ namespace SMathOptimization
 
         private sealed class InvalidTrialException : ArithmeticException
         {
-            internal InvalidTrialException(string message) : base(message) { }
+            internal readonly double Value;
+            internal InvalidTrialException(string message, double value = double.NaN) : base(message) { Value = value; }
         }
 
         private sealed class PointModel
@@ -780,11 +781,11 @@ namespace SMathOptimization
                     Pair[] pairs = model.At(point, ReadPairs);
                     if (pairs.Length != Count) throw new ArgumentException("Число невязок должно быть постоянным.");
                     double[] residuals = new double[Count];
-                    for (int i = 0; i < Count; i++) { Pair pair = pairs[i]; residuals[i] = pair.Left.In(units[i], "невязка") / scales[i] - pair.Right.In(units[i], "невязка") / scales[i]; }
+                    for (int i = 0; i < Count; i++) { Pair pair = pairs[i]; MItem unit = units[i] ?? CommonUnit(pair.Left, pair.Right, "стороны уравнения или ограничения"); residuals[i] = pair.Left.In(unit, "невязка") / scales[i] - pair.Right.In(unit, "невязка") / scales[i]; }
                     return residuals;
                 }
                 catch (GeneralException ex) when (IsDomainError(ex)) { return Enumerable.Repeat(ex.ErrorId == Errors.DivideByZeroException ? double.NegativeInfinity : (ex.ErrorId == Errors.ValueNonPositive ? double.PositiveInfinity : double.NaN), Count).ToArray(); }
-                catch (InvalidTrialException) { return Enumerable.Repeat(double.NaN, Count).ToArray(); }
+                catch (InvalidTrialException ex) { return Enumerable.Repeat(ex.Value, Count).ToArray(); }
             }
             internal double[] Violations(double[] point, double tolerance)
             {

@@ -39,7 +39,10 @@ namespace SMathOptimization.Tests
         [Fact]
         public void MaximizeFindsTheMaximumOfAnExpression()
         {
-            Sheet.Near(Sheet.Run("x := 0\nMaximize(5 - (x - 2)^2; x) =")[0], 2);
+            string[] results = Sheet.Run("x := 0\nMaximize(5 - (x - 2)^2; x) =\nMaximize(x^2; x) =");
+            Sheet.Near(results[0], 2);
+            // An objective that grows past the number range has no maximum to report.
+            Assert.Equal("error: Maximize: The objective decreased beyond the finite numeric range.", results[1]);
         }
 
         [Fact]
@@ -109,7 +112,9 @@ namespace SMathOptimization.Tests
         public void UnitsCarryThroughAndMustMatch()
         {
             string[] results = Sheet.Run("L := 1*'km\nMinimize((L - 2500*'m)^2; L) =\na := 1*'m\nb := 1*'m\nFind(sys(a + b = 5*'m; a - b = 1*'m); a; b) =\n" +
-                "Find(sys(a + b = 5*'s; a - b = 1*'m); a; b) =\nc := 0*'m\nFind(c ≡ 2*'m; c) =");
+                "Find(sys(a + b = 5*'s; a - b = 1*'m); a; b) =\nc := 0*'m\nFind(c ≡ 2*'m; c) =\n" +
+                // A residual that is zero at the start, through a function, still takes the unit of its later values.
+                "d(x) := x - 2*'m\nc := 2*'m\nMinimize(d(c)^2; c) =\nMinerr(sys(d(c) ≡ 0; c ≡ 3*'m); c) =");
             Assert.EndsWith(" 'm", results[0]);
             Sheet.Near(results[0], 2500);
             Assert.Matches(@"^\[\S+ 'm; \S+ 'm\]$", results[1]);
@@ -117,6 +122,8 @@ namespace SMathOptimization.Tests
             Assert.Equal("error: Find: Несовместимая размерность: стороны уравнения или ограничения.", results[2]);
             Assert.EndsWith(" 'm", results[3]);
             Sheet.Near(results[3], 2);
+            Assert.Equal("2 'm", results[4]);
+            Sheet.Near(results[5], 2.5);
         }
 
         [Fact]
