@@ -152,7 +152,7 @@ namespace SMathOptimization
                     if (error <= 1) {
                         if (dense != null) {
                             // Each dense step stores five coefficients per component.
-                            if (((long)dense.Count + 1) * dimension * 5 > MaxDenseCoefficients)
+                            if (((long)dense.Count + 1) * dimension * DenseStep.CoefficientsPerComponent > MaxDenseCoefficients)
                                 throw new InvalidOperationException("The continuous ODE solution exceeded its storage limit.");
                             // This has to come before the swaps, because it reads the start state,
                             // the end state and all seven stages of this step in their original

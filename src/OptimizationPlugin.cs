@@ -312,7 +312,7 @@ namespace SMathOptimization
                 data[i, 0] = time.Quantity(trajectory.Times[i]);
                 for (int j = 0; j < dimension; j++) data[i, j + 1] = new Quantity(trajectory.Values[i][j] * scales[j], state[j]).Number();
             }
-            int stride = 2 + dimension * 5;
+            int stride = 2 + dimension * Differential.DenseStep.CoefficientsPerComponent;
             if ((long)stride * trajectory.DenseSteps.Count > 200000) throw new InvalidOperationException("Слишком много адаптивных шагов для хранения решения на листе. Сократите интервал.");
             TNumber[,] dense = new TNumber[trajectory.DenseSteps.Count, stride];
             for (int i = 0; i < trajectory.DenseSteps.Count; i++)
@@ -320,7 +320,7 @@ namespace SMathOptimization
                 Differential.DenseStep step = trajectory.DenseSteps[i];
                 dense[i, 0] = time.Quantity(step.Start);
                 dense[i, 1] = time.Quantity(step.End);
-                for (int k = 0; k < step.Coefficients.Length; k++) dense[i, k + 2] = new TNumber(step.Coefficients[k] * scales[k / 5]);
+                for (int k = 0; k < step.Coefficients.Length; k++) dense[i, k + 2] = new TNumber(step.Coefficients[k] * scales[k / Differential.DenseStep.CoefficientsPerComponent]);
             }
             return Record(OdeTag, new TMatrix(data), new TMatrix(dense), state);
         }
@@ -345,7 +345,7 @@ namespace SMathOptimization
             TNumber[] values = new TNumber[data.GetLength(1) - 1];
             for (int i = 0; i < values.Length; i++)
             {
-                int index = 2 + 5 * i;
+                int index = 2 + Differential.DenseStep.CoefficientsPerComponent * i;
                 double scaled = Differential.DenseStep.Evaluate(fraction, ((BaseEntry)dense[lo, index].obj).ToDouble(), ((BaseEntry)dense[lo, index + 1].obj).ToDouble(), ((BaseEntry)dense[lo, index + 2].obj).ToDouble(), ((BaseEntry)dense[lo, index + 3].obj).ToDouble(), ((BaseEntry)dense[lo, index + 4].obj).ToDouble());
                 values[i] = new Quantity(scaled, ReadScalar(((TMatrix)record[0, 3].obj)[0, i], "единица y(t)").Unit).Number();
             }
@@ -499,7 +499,7 @@ namespace SMathOptimization
                 TDouble marker = record[0, 0].obj as TDouble; TMatrix first = record[0, 1].obj as TMatrix, second = record[0, 2].obj as TMatrix, labels = record[0, 3].obj as TMatrix;
                 if (marker != null && marker.isText && marker.Text.Trim('"') == tag && first != null && second != null && labels != null && labels.GetLength(0) == 1)
                 {
-                    bool magnitudes = tag == OdeTag ? first.GetLength(0) >= 2 && first.GetLength(1) >= 2 && second.GetLength(0) >= 1 && labels.GetLength(1) == first.GetLength(1) - 1 && second.GetLength(1) == 2 + (first.GetLength(1) - 1) * 5
+                    bool magnitudes = tag == OdeTag ? first.GetLength(0) >= 2 && first.GetLength(1) >= 2 && second.GetLength(0) >= 1 && labels.GetLength(1) == first.GetLength(1) - 1 && second.GetLength(1) == 2 + (first.GetLength(1) - 1) * Differential.DenseStep.CoefficientsPerComponent
                         : tag == PdeTag && first.GetLength(0) >= 2 && first.GetLength(1) == 1 && second.GetLength(0) >= 2 && second.GetLength(1) > 1 && second.GetLength(1) - 1 == first.GetLength(0) * labels.GetLength(1);
                     if (magnitudes) return record;
                 }
