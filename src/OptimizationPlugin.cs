@@ -205,7 +205,7 @@ namespace SMathOptimization
                 return residuals;
             }, initial, Setting(context, "CTOL", DefaultTolerance), 250, null);
             if (!solution.Converged) throw new InvalidOperationException("Подгонка не сошлась. Проверьте модель и начальные приближения.");
-            return Vector(solution.Point.Select((x, i) => (TNumber)new Quantity(x * coordinates[i], coefficients[i].Unit).Number()).ToArray());
+            return Vector(solution.Point.Select((x, i) => new Quantity(x * coordinates[i], coefficients[i].Unit).Number()).ToArray());
         }
 
         private static double Setting(Store context, string name, double fallback)
@@ -346,7 +346,7 @@ namespace SMathOptimization
             for (int i = 0; i < values.Length; i++)
             {
                 int index = 2 + Differential.DenseStep.CoefficientsPerComponent * i;
-                double scaled = Differential.DenseStep.Evaluate(fraction, ((BaseEntry)dense[lo, index].obj).ToDouble(), ((BaseEntry)dense[lo, index + 1].obj).ToDouble(), ((BaseEntry)dense[lo, index + 2].obj).ToDouble(), ((BaseEntry)dense[lo, index + 3].obj).ToDouble(), ((BaseEntry)dense[lo, index + 4].obj).ToDouble());
+                double scaled = Differential.DenseStep.Evaluate(fraction, dense[lo, index].obj.ToDouble(), dense[lo, index + 1].obj.ToDouble(), dense[lo, index + 2].obj.ToDouble(), dense[lo, index + 3].obj.ToDouble(), dense[lo, index + 4].obj.ToDouble());
                 values[i] = new Quantity(scaled, ReadScalar(((TMatrix)record[0, 3].obj)[0, i], "единица y(t)").Unit).Number();
             }
             return Vector(values);
@@ -359,7 +359,7 @@ namespace SMathOptimization
             Axis space = ReadAxis(args[4], args[5], context, "пространственные границы"), time = ReadAxis(args[6], args[7], context, "временные границы");
             int pointsInSpace = ReadInt(args[8], context, "пространственные интервалы", 3, 400), pointsInTime = ReadInt(args[9], context, "временные интервалы", 1, 2000);
             double tolerance = args.Length == 11 || args.Length == 13 ? ReadTolerance(args[args.Length - 1], context) : Setting(context, "TOL", DefaultTolerance);
-            Quantity[] initial = ReadVector(Call(context, initialName, space.Quantity((space.Start / 2 + space.End / 2))), "I(x) в середине отрезка");
+            Quantity[] initial = ReadVector(Call(context, initialName, space.Quantity(space.Start / 2 + space.End / 2)), "I(x) в середине отрезка");
             int dimension = initial.Length;
             if (dimension > MaxVariables || (long)(pointsInSpace + 1) * (pointsInTime + 1) * dimension > 200000) throw new ArgumentException("Уменьшите сетку: до 16 компонент и до 200 000 значений.");
             bool[] leftTypes = ReadBoundaryTypes(context, args.Length >= 12 ? args[10] : null, dimension);
@@ -643,7 +643,7 @@ namespace SMathOptimization
 
         private static Store EvaluationStore(Store context)
         {
-            CheckCancelled(context); Store result = new Store(context) { Optimization = OptimizationType.Numeric, IgnoreUnits = false }; return result;
+            CheckCancelled(context); return new Store(context) { Optimization = OptimizationType.Numeric, IgnoreUnits = false };
         }
 
         private static TNumber Evaluate(Store context, Entry expression)
@@ -705,7 +705,7 @@ namespace SMathOptimization
             internal readonly double Start, End;
             private Axis(double start, double end, MItem unit) { Start = start; End = end; Unit = unit; }
             internal static Axis Create(Quantity start, Quantity end, string purpose) { MItem unit = CommonUnit(start, end, purpose); return new Axis(start.In(unit, purpose), end.In(unit, purpose), unit); }
-            internal TNumber Quantity(double value) { return new global::SMathOptimization.OptimizationPlugin.Quantity(value, Unit).Number(); }
+            internal TNumber Quantity(double value) { return new OptimizationPlugin.Quantity(value, Unit).Number(); }
         }
 
         private sealed class InvalidTrialException : ArithmeticException
@@ -726,7 +726,7 @@ namespace SMathOptimization
                 {
                     Entry parameter = raw[i]; bool guess = parameter.Type == TermType.Function && parameter.Text == "OptGuess" && parameter.ArgsCount == 2;
                     Entry variable = guess ? Unwrap(parameter.Items[0]) : parameter;
-                    if (variable.Type != TermType.Operand || string.IsNullOrEmpty(variable.Text) || variable.Text.StartsWith("'", StringComparison.Ordinal) || variable.Text.StartsWith(("\"" ), StringComparison.Ordinal) || MathMethods.IsTextOrNumber(variable)) throw new ArgumentException("Ожидается имя переменной или OptGuess(переменная, приближение).");
+                    if (variable.Type != TermType.Operand || string.IsNullOrEmpty(variable.Text) || variable.Text.StartsWith("'", StringComparison.Ordinal) || variable.Text.StartsWith("\"", StringComparison.Ordinal) || MathMethods.IsTextOrNumber(variable)) throw new ArgumentException("Ожидается имя переменной или OptGuess(переменная, приближение).");
                     Definition definition; if (!guess && !context.Contains(variable, out definition)) throw new ArgumentException("Задайте начальное приближение на листе или в OptGuess.");
                     if (!names.Add(variable.Text)) throw new ArgumentException("Имена неизвестных должны быть различными.");
                     Variables[i] = variable; variables[i] = WorksheetScalar(context, guess ? parameter.Items[1] : variable, "Начальное приближение " + variable.Text);
