@@ -8,8 +8,8 @@ namespace SMathOptimization
         private static readonly double[] StageTimes = { 0, 0.2, 0.3, 0.8, 8.0 / 9.0, 1, 1 };
         /// <summary>
         /// Row i holds the weights of stages 0..i-1 for stage i. The last row gives the end state,
-        /// so after a full pass trial is the candidate state at h and stage[6] is the derivative
-        /// there.
+        /// so after a full pass trial is the candidate state at the step's end and stage[6] is the
+        /// derivative there.
         /// </summary>
         private static readonly double[][] Stages =
         {
@@ -133,12 +133,12 @@ namespace SMathOptimization
                     // When one requested step covers the rest of the span, the target itself is
                     // used instead of t + span. The exact comparison t != target depends on this
                     // landing exactly on the grid value.
-                    double h = requested >= span ? target : t + direction * requested;
+                    double next = requested >= span ? target : t + direction * requested;
                     // This catches a step that rounding pushes past the target.
-                    if ((h - target) * direction > 0) h = target;
+                    if ((next - target) * direction > 0) next = target;
                     // A step that does not move t would repeat forever, so it is rejected.
-                    if (h == t) throw new InvalidOperationException("The integration step is below the resolution of the time variable.");
-                    double signed = h - t;
+                    if (next == t) throw new InvalidOperationException("The integration step is below the resolution of the time variable.");
+                    double signed = next - t;
                     bool finite = true;
                     // The loop stops at the first non-finite stage. The infinite error then forces
                     // a rejection with the smallest shrink factor, 0.1, because Pow(infinity,
@@ -146,7 +146,7 @@ namespace SMathOptimization
                     for (int i = 1; i < stage.Length && finite; i++) {
                         double[] row = Stages[i];
                         finite = FormStage(y, signed, stage, row, trial) &&
-                            ReadDerivative(rhs, StageTimes[i] == 1 ? h : t + StageTimes[i] * signed, trial, stage[i]);
+                            ReadDerivative(rhs, StageTimes[i] == 1 ? next : t + StageTimes[i] * signed, trial, stage[i]);
                     }
                     double error = finite ? LocalError(y, trial, signed, stage, tolerance) : double.PositiveInfinity;
                     if (error <= 1) {
@@ -157,7 +157,7 @@ namespace SMathOptimization
                             // This has to come before the swaps, because it reads the start state,
                             // the end state and all seven stages of this step in their original
                             // slots.
-                            dense.Add(new DenseStep(t, h, y, trial, stage));
+                            dense.Add(new DenseStep(t, next, y, trial, stage));
                         }
                         // The integrator avoids recomputing the derivative that
                         // already has the same argument as the next start.
@@ -166,7 +166,7 @@ namespace SMathOptimization
                         // serves as the first stage of the next step; the old stage 0 array
                         // becomes scratch.
                         swap = stage[0]; stage[0] = stage[6]; stage[6] = swap;
-                        t = h;
+                        t = next;
                         // Growth is 0.9 * error^-0.2 clamped to [0.2, 5], and an exact zero error
                         // gives 5. For example, error 0.5 gives about 1.03 and error 1e-6 is
                         // clamped to 5.
@@ -518,17 +518,17 @@ namespace SMathOptimization
                 double h = last - first;
                 Coefficients = new double[initial.Length * CoefficientsPerComponent];
                 for (int component = 0; component < initial.Length; component++) {
-                    double slope = final[component] - initial[component];
-                    double initialLevel = h * derivatives[0][component];
-                    double finalLevel = h * derivatives[6][component];
+                    double secant = final[component] - initial[component];
+                    double initialSlope = h * derivatives[0][component];
+                    double finalSlope = h * derivatives[6][component];
                     double q = 0;
                     for (int i = 0; i < DenseWeights.Length; i++)
                         q += DenseWeights[i] * derivatives[i][component];
                     int offset = component * CoefficientsPerComponent;
                     Coefficients[offset] = initial[component];
-                    Coefficients[offset + 1] = slope;
-                    Coefficients[offset + 2] = initialLevel - slope;
-                    Coefficients[offset + 3] = 2 * slope - initialLevel - finalLevel;
+                    Coefficients[offset + 1] = secant;
+                    Coefficients[offset + 2] = initialSlope - secant;
+                    Coefficients[offset + 3] = 2 * secant - initialSlope - finalSlope;
                     Coefficients[offset + 4] = h * q;
                 }
             }
