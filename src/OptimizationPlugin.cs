@@ -357,11 +357,11 @@ namespace SMathOptimization
             string rhsName = FunctionName(args[0], context, 5), initialName = FunctionName(args[1], context, 1);
             string leftName = FunctionName(args[2], context, 1), rightName = FunctionName(args[3], context, 1);
             Axis space = ReadAxis(args[4], args[5], context, "пространственные границы"), time = ReadAxis(args[6], args[7], context, "временные границы");
-            int pointsInSpace = ReadInt(args[8], context, "пространственные интервалы", 3, 400), pointsInTime = ReadInt(args[9], context, "временные интервалы", 1, 2000);
+            int spaceSteps = ReadInt(args[8], context, "пространственные интервалы", 3, 400), timeSteps = ReadInt(args[9], context, "временные интервалы", 1, 2000);
             double tolerance = args.Length == 11 || args.Length == 13 ? ReadTolerance(args[args.Length - 1], context) : Setting(context, "TOL", DefaultTolerance);
             Quantity[] initial = ReadVector(Call(context, initialName, space.Quantity(space.Start / 2 + space.End / 2)), "I(x) в середине отрезка");
             int dimension = initial.Length;
-            if (dimension > MaxVariables || (long)(pointsInSpace + 1) * (pointsInTime + 1) * dimension > 200000) throw new ArgumentException("Уменьшите сетку: до 16 компонент и до 200 000 значений.");
+            if (dimension > MaxVariables || (long)(spaceSteps + 1) * (timeSteps + 1) * dimension > 200000) throw new ArgumentException("Уменьшите сетку: до 16 компонент и до 200 000 значений.");
             bool[] leftTypes = ReadBoundaryTypes(context, args.Length >= 12 ? args[10] : null, dimension);
             bool[] rightTypes = ReadBoundaryTypes(context, args.Length >= 12 ? args[11] : null, dimension);
             Quantity[] at0 = ReadVector(Call(context, initialName, space.Quantity(space.Start)), "I(x₀)"), at1 = ReadVector(Call(context, initialName, space.Quantity(space.End)), "I(x₁)");
@@ -373,8 +373,8 @@ namespace SMathOptimization
                 state[i] = new[] { initial[i], at0[i], at1[i], leftTypes[i] ? (Quantity?)null : left[i], rightTypes[i] ? (Quantity?)null : right[i] }.FirstOrDefault(q => q != null && !q.Value.IsPlainZero)?.Unit;
                 if (state[i] == null && initial[i].IsPlainZero && at0[i].IsPlainZero && at1[i].IsPlainZero)
                 {
-                    Quantity? n = leftTypes[i] && left[i].Unit != null ? left[i] : (rightTypes[i] && right[i].Unit != null ? right[i] : default(Quantity?));
-                    if (n != null && n.Value.Unit != null) state[i] = DerivativeUnit(n.Value.Unit, space.Unit, -1);
+                    Quantity? neumann = leftTypes[i] && left[i].Unit != null ? left[i] : (rightTypes[i] && right[i].Unit != null ? right[i] : default(Quantity?));
+                    if (neumann != null && neumann.Value.Unit != null) state[i] = DerivativeUnit(neumann.Value.Unit, space.Unit, -1);
                 }
             }
             MItem[] spaceUnits = state.Select(u => DerivativeUnit(u, space.Unit, 1)).ToArray();
@@ -391,7 +391,7 @@ namespace SMathOptimization
                 double rightScale = Math.Abs(right[i].In(rightUnits[i], "R(t₀)")) * (rightTypes[i] ? length : 1);
                 scales[i] = NonzeroScale(Math.Max(innerScale, Math.Max(leftScale, rightScale)));
             }
-            Differential.PdeSolution solution = Differential.SolvePde((t, x, y, yx, yxx) => NumericalComponents(() => Call(context, rhsName, time.Quantity(t), space.Quantity(x), Components(y, state, scales), Components(yx, spaceUnits, scales), Components(yxx, secondUnits, scales)), timeUnits, scales, "F(t,x,u,ux,uxx)"), x => ReadComponents(Call(context, initialName, space.Quantity(x)), state, "I(x)", scales), t => ReadComponents(Call(context, leftName, time.Quantity(t)), leftUnits, "L(t)", scales), t => ReadComponents(Call(context, rightName, time.Quantity(t)), rightUnits, "R(t)", scales), leftTypes, rightTypes, space.Start, space.End, pointsInSpace, time.Start, time.End, pointsInTime, tolerance, () => CheckCancelled(context));
+            Differential.PdeSolution solution = Differential.SolvePde((t, x, y, yx, yxx) => NumericalComponents(() => Call(context, rhsName, time.Quantity(t), space.Quantity(x), Components(y, state, scales), Components(yx, spaceUnits, scales), Components(yxx, secondUnits, scales)), timeUnits, scales, "F(t,x,u,ux,uxx)"), x => ReadComponents(Call(context, initialName, space.Quantity(x)), state, "I(x)", scales), t => ReadComponents(Call(context, leftName, time.Quantity(t)), leftUnits, "L(t)", scales), t => ReadComponents(Call(context, rightName, time.Quantity(t)), rightUnits, "R(t)", scales), leftTypes, rightTypes, space.Start, space.End, spaceSteps, time.Start, time.End, timeSteps, tolerance, () => CheckCancelled(context));
             TNumber[,] spaceData = new TNumber[solution.Space.Length, 1];
             for (int i = 0; i < solution.Space.Length; i++) spaceData[i, 0] = space.Quantity(solution.Space[i]);
             TNumber[,] data = new TNumber[solution.Times.Length, 1 + solution.Space.Length * dimension];
@@ -499,9 +499,9 @@ namespace SMathOptimization
                 TDouble marker = record[0, 0].obj as TDouble; TMatrix first = record[0, 1].obj as TMatrix, second = record[0, 2].obj as TMatrix, labels = record[0, 3].obj as TMatrix;
                 if (marker != null && marker.isText && marker.Text.Trim('"') == tag && first != null && second != null && labels != null && labels.GetLength(0) == 1)
                 {
-                    bool magnitudes = tag == OdeTag ? first.GetLength(0) >= 2 && first.GetLength(1) >= 2 && second.GetLength(0) >= 1 && labels.GetLength(1) == first.GetLength(1) - 1 && second.GetLength(1) == 2 + (first.GetLength(1) - 1) * Differential.DenseStep.CoefficientsPerComponent
+                    bool wellFormed = tag == OdeTag ? first.GetLength(0) >= 2 && first.GetLength(1) >= 2 && second.GetLength(0) >= 1 && labels.GetLength(1) == first.GetLength(1) - 1 && second.GetLength(1) == 2 + (first.GetLength(1) - 1) * Differential.DenseStep.CoefficientsPerComponent
                         : tag == PdeTag && first.GetLength(0) >= 2 && first.GetLength(1) == 1 && second.GetLength(0) >= 2 && second.GetLength(1) > 1 && second.GetLength(1) - 1 == first.GetLength(0) * labels.GetLength(1);
-                    if (magnitudes) return record;
+                    if (wellFormed) return record;
                 }
             }
             throw new ArgumentException(tag == OdeTag ? "Передайте результат Odesolve." : "Передайте результат Pdesolve.");
