@@ -114,11 +114,11 @@ namespace SMathOptimization
                 double gradient = ScaledGradient(jacobian, merit, norm, scale);
                 if (gradient <= stationary)
                 {
-                    var exact = Probe(problem, sample, multiplier, penalty, norm);
+                    var probed = Probe(problem, sample, multiplier, penalty, norm);
                     // Probe returns null when nothing nearby lowers the merit norm, including when
                     // that norm is already zero. This point is then taken as stationary.
-                    if (exact == null) return true;
-                    sample = exact;
+                    if (probed == null) return true;
+                    sample = probed;
                     problem.Accept(sample);
                     merit = Merit(sample, multiplier, penalty);
                     norm = Norm(merit);
@@ -155,11 +155,11 @@ namespace SMathOptimization
                 }
                 if (!accepted)
                 {
-                    var exact = Probe(problem, sample, multiplier, penalty, norm);
+                    var probed = Probe(problem, sample, multiplier, penalty, norm);
                     // When no step and no probe helps, this reports success under the looser bound
                     // sqrt(stationary). With stationary 1e-7 that bound is about 3.2e-4.
-                    if (exact == null) return gradient <= Math.Sqrt(stationary);
-                    sample = exact;
+                    if (probed == null) return gradient <= Math.Sqrt(stationary);
+                    sample = probed;
                     problem.Accept(sample);
                     merit = Merit(sample, multiplier, penalty);
                     norm = Norm(merit);
