@@ -717,10 +717,10 @@ namespace SMathOptimization
         private sealed class PointModel
         {
             internal readonly Entry[] Variables; internal readonly double[] Initial;
-            private readonly Quantity[] variables; private readonly double[] scales; private readonly Store context;
+            private readonly Quantity[] guesses; private readonly double[] scales; private readonly Store context;
             internal PointModel(Store context, IEnumerable<Entry> parameters)
             {
-                this.context = context; Entry[] raw = parameters.Select(Unwrap).ToArray(); Variables = new Entry[raw.Length]; variables = new Quantity[raw.Length];
+                this.context = context; Entry[] raw = parameters.Select(Unwrap).ToArray(); Variables = new Entry[raw.Length]; guesses = new Quantity[raw.Length];
                 HashSet<string> names = new HashSet<string>(StringComparer.Ordinal);
                 for (int i = 0; i < raw.Length; i++)
                 {
@@ -729,11 +729,11 @@ namespace SMathOptimization
                     if (variable.Type != TermType.Operand || string.IsNullOrEmpty(variable.Text) || variable.Text.StartsWith("'", StringComparison.Ordinal) || variable.Text.StartsWith("\"", StringComparison.Ordinal) || MathMethods.IsTextOrNumber(variable)) throw new ArgumentException("Ожидается имя переменной или OptGuess(переменная, приближение).");
                     Definition definition; if (!guess && !context.Contains(variable, out definition)) throw new ArgumentException("Задайте начальное приближение на листе или в OptGuess.");
                     if (!names.Add(variable.Text)) throw new ArgumentException("Имена неизвестных должны быть различными.");
-                    Variables[i] = variable; variables[i] = WorksheetScalar(context, guess ? parameter.Items[1] : variable, "Начальное приближение " + variable.Text);
+                    Variables[i] = variable; guesses[i] = WorksheetScalar(context, guess ? parameter.Items[1] : variable, "Начальное приближение " + variable.Text);
                 }
-                scales = variables.Select(Coordinate).ToArray(); Initial = variables.Select((v, i) => v.Value / scales[i]).ToArray();
+                scales = guesses.Select(Coordinate).ToArray(); Initial = guesses.Select((v, i) => v.Value / scales[i]).ToArray();
             }
-            private TNumber Variable(int index, double point) { return new Quantity(point * scales[index], variables[index].Unit).Number(); }
+            private TNumber Variable(int index, double point) { return new Quantity(point * scales[index], guesses[index].Unit).Number(); }
             internal TNumber Result(double[] point) { return Vector(point.Select((value, i) => Variable(i, value)).ToArray()); }
             internal T[] At<T>(double[] point, Func<Store, T[]> evaluate)
             {
