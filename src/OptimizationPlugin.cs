@@ -488,7 +488,7 @@ namespace SMathOptimization
         private static TNumber Record(string tag, TNumber first, TNumber second, MItem[] units)
         {
             TNumber[,] tags = new TNumber[1, units.Length]; for (int i = 0; i < units.Length; i++) tags[0, i] = new Quantity(1, units[i]).One();
-            return new TMatrix(new[,] { { (TNumber)new TDouble("\"" + tag + "\""), first, second, new TMatrix(tags) } });
+            return new TMatrix(new[,] { { new TDouble("\"" + tag + "\""), first, second, new TMatrix(tags) } });
         }
 
         private static TMatrix ReadRecord(Entry expression, Store context, string tag)
